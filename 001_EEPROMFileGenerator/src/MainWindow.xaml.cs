@@ -58,9 +58,7 @@ namespace EEPROMFileGenerator
                     MessageBox.Show("Start Address abnormal, please enter hex");
                     return;
                 }
-                // Int16 overflows above 0x7FFF, and the exception is swallowed by the empty catch,
-                // so larger addresses are silently ignored.
-                if ((Convert.ToInt16(this.TB_StartAddress.Text, 16) % 16) != 0)
+                if ((Convert.ToInt32(this.TB_StartAddress.Text, 16) % 16) != 0)
                 {
                     MessageBox.Show("Start Address must be a multiple of 0x10");
                     return;
@@ -70,7 +68,7 @@ namespace EEPROMFileGenerator
                     MessageBox.Show("Data Size abnormal, please enter hex");
                     return;
                 }
-                if ((Convert.ToInt16(this.TB_DataSize.Text, 16) % 16) != 0)
+                if ((Convert.ToInt32(this.TB_DataSize.Text, 16) % 16) != 0)
                 {
                     MessageBox.Show("Data Size must be a multiple of 0x10");
                     return;
@@ -174,7 +172,7 @@ namespace EEPROMFileGenerator
                     String data = sr.ReadToEnd();
                     sr.Close();
 
-                    StringReader sread = new StringReader(data);
+                    StringReader sread = new StringReader(data + "\n\n");
                     int startAddr = 0;
                     String description = "";
                     tempData = new List<MemoryDataStruct>();
@@ -182,9 +180,9 @@ namespace EEPROMFileGenerator
                     {
                         //Read one line and trim string begin/end
                         string line = sread.ReadLine().Trim();
-                        // Both the hash separator and a blank line end a block; the closing
-                        // separator written by Generate flushes the last block. A file without a
-                        // trailing separator or blank line drops its final block.
+                        // Both the hash separator and a blank line end a block; the blank line added
+                        // after the file's text flushes the last block when the file has no
+                        // closing separator.
                         if (line.StartsWith("##########") || line.Replace(" ", "") == "") //Identify section
                         {
                             if (tempData.Count != 0) //Write one set list into list box
@@ -469,6 +467,8 @@ namespace EEPROMFileGenerator
                         // coordinates.
                         DgEEPROMData.GetCell(_curRow, _curCol).IsSelected = true;
                         DgEEPROMData.GetCell(_curRow, _curCol).Focus();
+                        //Mark cells that do not hold two characters
+                        DgEEPROM_CheckCellFormat();
                     }
                 }
                 catch
