@@ -73,7 +73,7 @@ namespace EEPROMFileGenerator
                 // view forces it to be built.
                 if (presenter == null)
                 {
-                    grid.ScrollIntoView(row, grid.Columns[columnIndex]);
+                    grid.ScrollIntoView(row.Item, grid.Columns[columnIndex]);
                     presenter = GetVisualChild<DataGridCellsPresenter>(row);
                 }
                 // Column index is the position in the row's cell presenter, which matches Columns

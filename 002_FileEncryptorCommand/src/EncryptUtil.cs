@@ -15,7 +15,7 @@ namespace FileEncryptor_Command
         
         public static void GeneateRandomNum(Byte[] random)
         {
-            RNGCryptoServiceProvider csp = new RNGCryptoServiceProvider();
+            using RNGCryptoServiceProvider csp = new RNGCryptoServiceProvider();
             csp.GetNonZeroBytes(random);
         }
 
@@ -39,14 +39,14 @@ namespace FileEncryptor_Command
 
         public static byte[] EncryptAES128_CBC(byte[] plainText, byte[] key)
         {
-            Aes aes = Aes.Create();
+            using Aes aes = Aes.Create();
             aes.Mode = CipherMode.CBC;
             aes.Padding = PaddingMode.Zeros;
             aes.KeySize = 128;
             aes.BlockSize = 128;
             aes.Key = key;
             aes.IV = AES_IV;
-            ICryptoTransform encryptor = aes.CreateEncryptor();
+            using ICryptoTransform encryptor = aes.CreateEncryptor();
             byte[] encrypted = encryptor.TransformFinalBlock(plainText, 0, plainText.Length);
             Byte[] cipherText = new byte[plainText.Length];
             Array.Copy(encrypted, 0, cipherText, 0, plainText.Length);
@@ -54,14 +54,14 @@ namespace FileEncryptor_Command
         }
         public static byte[] DecryptAES128_CBC(byte[] cipherText, byte[] key)
         {
-            Aes aes = Aes.Create();
+            using Aes aes = Aes.Create();
             aes.Mode = CipherMode.CBC;
             aes.Padding = PaddingMode.Zeros;
             aes.KeySize = 128;
             aes.BlockSize = 128;
             aes.Key = key;
             aes.IV = AES_IV;
-            ICryptoTransform decryptor = aes.CreateDecryptor();
+            using ICryptoTransform decryptor = aes.CreateDecryptor();
             byte[] descrypted = decryptor.TransformFinalBlock(cipherText, 0, cipherText.Length);
             Byte[] plainText = new byte[cipherText.Length];
             Array.Copy(descrypted, 0, plainText, 0, cipherText.Length);
@@ -154,6 +154,8 @@ namespace FileEncryptor_Command
             String temp = Encoding.UTF8.GetString(loadData);
             br.Close();
             byte[] lastData = EncryptUtil.DataDecrypt(temp, fileDefaultKey, fileDefaultPin);
+            if (lastData == null)
+                throw new InvalidDataException();
 
             BinaryWriter bw = new BinaryWriter(File.Open(desFilePath, FileMode.Create, FileAccess.ReadWrite));
             bw.Write(lastData);

@@ -20,6 +20,7 @@ namespace FileEncryptor_Command
             catch
             {
                 Console.WriteLine("Error, please check file and path");
+                Environment.ExitCode = 1;
             }
             
         }
