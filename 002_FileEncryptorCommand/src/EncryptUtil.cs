@@ -109,15 +109,15 @@ namespace FileEncryptor_Command
             var computedHash = BitConverter.ToString(ComputeSha256(integrityHash)).Replace("-", "");
             if (individualHashFromLoadData != computedHash)
                 return null;
-            byte[] authKey = GetByteArray(loadText.Substring(loadText.Length - 64,32));
-             byte[] iv = GetByteArray(loadText.Substring(loadText.Length - 32));
-            authKey = DecryptAES128_CBC(authKey, iv);
+            byte[] randomKeyE = GetByteArray(loadText.Substring(loadText.Length - 64,32));
+            byte[] randKeyAuth = GetByteArray(loadText.Substring(loadText.Length - 32));
+            randomKeyE = DecryptAES128_CBC(randomKeyE, randKeyAuth);
 
             loadText = loadText.Remove(loadText.Length - 64);
-            byte[] encryptionKeyCombind = new Byte[authKey.Length + pinbyte.Length + Key.Length];
-            Array.Copy(authKey, 0, encryptionKeyCombind, 0, authKey.Length);
-            Array.Copy(pinbyte, 0, encryptionKeyCombind, authKey.Length, pinbyte.Length);
-            Array.Copy(Key, 0, encryptionKeyCombind, authKey.Length + pinbyte.Length, Key.Length);
+            byte[] encryptionKeyCombind = new Byte[randomKeyE.Length + pinbyte.Length + Key.Length];
+            Array.Copy(randomKeyE, 0, encryptionKeyCombind, 0, randomKeyE.Length);
+            Array.Copy(pinbyte, 0, encryptionKeyCombind, randomKeyE.Length, pinbyte.Length);
+            Array.Copy(Key, 0, encryptionKeyCombind, randomKeyE.Length + pinbyte.Length, Key.Length);
             byte[] encryptionKeyD = ComputeSha256(encryptionKeyCombind);
             string cipherbintConcPlainBinthashDec = BitConverter.ToString(DecryptAES128_CBC(GetByteArray(loadText), encryptionKeyD)).Replace("-", "");
 
