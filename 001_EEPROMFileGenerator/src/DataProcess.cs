@@ -1,7 +1,7 @@
 namespace EEPROMFileGenerator
 {
     /// <summary>
-    /// Holds no state or behaviour; nothing shown constructs or calls it.
+    /// Holds no state or behaviour; nothing in the program constructs or calls it.
     /// </summary>
     class DataProcess
     {
